@@ -141,6 +141,7 @@ namespace Ixvelia
       {
         this.ParameterName = parameterName;
         this.DbType = dbType;
+        this.Direction = ParameterDirection.Input;
       }
     }
 
