@@ -41,7 +41,7 @@ namespace PeldeTra.Tests
       var terminal = site.Sync.Terminal_GetDetails((Guid)second["Terminal_Id"]).Rows[0];
       Assert.Equal(type, terminal["StoreType_Description"]);
       Assert.Equal("Πειραιάς", terminal["City_Description"]);
-      Assert.Equal(2, Count("Terminal WHERE Topup_User = @V", "t" + dataSet.Tables["Store"].Rows[0]["Code"]) + Count("[User] WHERE Topup_User = @V", "t" + dataSet.Tables["Store"].Rows[0]["Code"]));
+      Assert.Equal(2, Site.Count("Terminal WHERE Topup_User = @V", "t" + dataSet.Tables["Store"].Rows[0]["Code"]) + Site.Count("[User] WHERE Topup_User = @V", "t" + dataSet.Tables["Store"].Rows[0]["Code"]));
 
       // Sent again with the new ids, it updates the store, terminal and user and inserts nothing.
       dataSet.Tables["Store"].Rows[0]["Id"] = second["Store_Id"];
@@ -168,11 +168,6 @@ namespace PeldeTra.Tests
       Assert.Matches(@"INFO  DB - INFO1000\.IB_Stations_GetList \([\d,]+ msec\)", log);
       Assert.Matches(@"DEBUG DB - RETAIL\.GetUsers_Statistics \([\d,]+ msec\)", log);
       Assert.Contains("INFO  DataSync - /DAServer_DataSync.asmx IB_User_GetDetails, ip: 127.0.0.1, user: tester, machine: test-machine, clientVersion: 1.0.0", log);
-    }
-
-    private static int Count(string fromWhere, object value)
-    {
-      return DB.ToInt32(DB.ExecuteSingleValue("SELECT COUNT(*) FROM " + fromWhere, Site.Parameters("@V", value)));
     }
   }
 }

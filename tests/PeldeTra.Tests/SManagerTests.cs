@@ -73,10 +73,10 @@ WHERE Batch_Id = @B ORDER BY Batch_Ordinal", Site.Parameters("@B", Ixvelia.DB.To
       Assert.Equal(description, records.Rows[2]["Description"]);
       Assert.Equal(DBNull.Value, records.Rows[2]["ProductBarcodeGuid_Id"]);
       Assert.Equal(DBNull.Value, records.Rows[2]["ProductBarcodeValue_Id"]);
-      Assert.Equal(1, Count("SyncSales.Guid WHERE Value = @V", product));
-      Assert.Equal(1, Count("SyncSales.Guid WHERE Value = @V", barcode));
-      Assert.Equal(1, Count("SyncSales.Guid WHERE Value = @V", Site.Category));
-      Assert.Equal(1, Count("SyncSales.Literal WHERE Value = @V", description));
+      Assert.Equal(1, Site.Count("SyncSales.Guid WHERE Value = @V", product));
+      Assert.Equal(1, Site.Count("SyncSales.Guid WHERE Value = @V", barcode));
+      Assert.Equal(1, Site.Count("SyncSales.Guid WHERE Value = @V", Site.Category));
+      Assert.Equal(1, Site.Count("SyncSales.Literal WHERE Value = @V", description));
     }
 
     [Fact]
@@ -100,11 +100,11 @@ WHERE Batch_Id = @B ORDER BY Batch_Ordinal", Site.Parameters("@B", Ixvelia.DB.To
       {
         Assert.False(site.Sales.UDS(dataSet));
       }
-      Assert.Equal(0, Count("SyncSales.Batch WHERE Terminal_Id = @V", store["Terminal_Id"]));
+      Assert.Equal(0, Site.Count("SyncSales.Batch WHERE Terminal_Id = @V", store["Terminal_Id"]));
 
       Assert.True(site.Sales.UDS(good()));
       Assert.False(site.Sales.UDS(good()));
-      Assert.Equal(1, Count("SyncSales.Batch WHERE Terminal_Id = @V", store["Terminal_Id"]));
+      Assert.Equal(1, Site.Count("SyncSales.Batch WHERE Terminal_Id = @V", store["Terminal_Id"]));
     }
 
     [Fact]
@@ -116,11 +116,6 @@ WHERE Batch_Id = @B ORDER BY Batch_Ordinal", Site.Parameters("@B", Ixvelia.DB.To
       Assert.Equal(DateTime.MaxValue, site.Sales.GLBD(s, t, "not a guid"));
       Assert.Equal(DateTime.MaxValue, site.Sales.GLBD(s, t, Guid.NewGuid().ToString()));
       Assert.Throws<SoapException>(() => site.Sales.GLBD(s, null, t));
-    }
-
-    private static int Count(string fromWhere, object value)
-    {
-      return Ixvelia.DB.ToInt32(Ixvelia.DB.ExecuteSingleValue("SELECT COUNT(*) FROM " + fromWhere, Site.Parameters("@V", value)));
     }
   }
 }

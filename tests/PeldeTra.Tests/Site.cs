@@ -140,6 +140,11 @@ namespace PeldeTra.Tests
       return DB.ExecuteNonQuery(connection, sql, Parameters(namesAndValues));
     }
 
+    public static int Count(string fromWhere, object value)
+    {
+      return DB.ToInt32(DB.ExecuteSingleValue("SELECT COUNT(*) FROM " + fromWhere, Parameters("@V", value)));
+    }
+
     public static DB.Parameters Parameters(params object[] namesAndValues)
     {
       var parameters = new DB.Parameters();
