@@ -130,11 +130,6 @@ namespace PeldeTra.Tests
       return dataTable;
     }
 
-    public static object Value(string connection, string sql, params object[] namesAndValues)
-    {
-      return DB.ExecuteSingleValue(connection, sql, Parameters(namesAndValues));
-    }
-
     public static int Execute(string connection, string sql, params object[] namesAndValues)
     {
       return DB.ExecuteNonQuery(connection, sql, Parameters(namesAndValues));
