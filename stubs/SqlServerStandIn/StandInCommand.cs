@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -107,7 +108,7 @@ namespace SqlServerStandIn
       }
       else if (statement is SelectStatement)
       {
-        result = Query(Translate(statement));
+        result = Query(Translate(statement), ResultTypes(((SelectStatement)statement).QueryExpression as QuerySpecification));
       }
       else
       {
@@ -121,21 +122,58 @@ namespace SqlServerStandIn
       return table.Rows.Count > 0 ? table.Rows[0][0] : DBNull.Value;
     }
 
-    private DataTable Query(string sql)
+    /// <summary>
+    /// The query's rows, each column of the type in types at its position, where one is given, else
+    /// of the type that SQLite gives it. A real becomes an integer type truncated toward zero.
+    /// </summary>
+    private DataTable Query(string sql, Type[] types = null)
     {
+      types = types ?? new Type[0];
       var table = new DataTable("Table");
       using (var command = CreateSqliteCommand(sql))
       using (var reader = command.ExecuteReader())
       {
-        for (int i = 0; i < reader.FieldCount; i++) table.Columns.Add(reader.GetName(i), reader.GetFieldType(i));
+        for (int i = 0; i < reader.FieldCount; i++) table.Columns.Add(reader.GetName(i), i < types.Length && types[i] != null ? types[i] : reader.GetFieldType(i));
         while (reader.Read())
         {
           var values = new object[reader.FieldCount];
           reader.GetValues(values);
+          for (int i = 0; i < values.Length && i < types.Length; i++)
+          {
+            if (types[i] == null || values[i] is DBNull) continue;
+            if (values[i] is double && Type.GetTypeCode(types[i]) < TypeCode.Single) values[i] = Math.Truncate((double)values[i]);
+            values[i] = Convert.ChangeType(values[i], types[i], CultureInfo.InvariantCulture);
+          }
           table.Rows.Add(values);
         }
       }
       return table;
+    }
+
+    /// <summary>
+    /// The types that SQL Server gives the select list's expressions, by position (null where
+    /// SQLite's own is kept): CONVERT(bit, ...) bit, COUNT int, and MIN, MAX, SUM and AVG of a
+    /// column the column's declared type, read from the same FROM clause.
+    /// </summary>
+    private Type[] ResultTypes(QuerySpecification query)
+    {
+      if (query == null) return null;
+      var types = new Type[query.SelectElements.Count];
+      for (int i = 0; i < types.Length; i++)
+      {
+        var element = query.SelectElements[i] as SelectScalarExpression;
+        if (element == null) break; // a * stands for columns that the list does not count
+        var function = element.Expression as FunctionCall;
+        string name = function == null ? "" : function.FunctionName.Value.ToUpperInvariant();
+
+        if (element.Expression is ConvertCall) types[i] = typeof(bool);
+        else if (name == "COUNT") types[i] = typeof(int);
+        else if (Array.IndexOf(new[] { "MIN", "MAX", "SUM", "AVG" }, name) >= 0 && function.Parameters[0] is ColumnReferenceExpression)
+        {
+          types[i] = Query("SELECT " + Translate(function.Parameters[0]) + " " + Translate(query.FromClause) + " LIMIT 0").Columns[0].DataType;
+        }
+      }
+      return types;
     }
 
     private SqliteCommand CreateSqliteCommand(string sql)

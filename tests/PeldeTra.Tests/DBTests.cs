@@ -23,22 +23,24 @@ namespace PeldeTra.Tests
     {
       var code = Site.Unique("M");
       var store = site.NewStore(code);
-      foreach (var day in new[] { new DateTime(2026, 5, 1), new DateTime(2026, 5, 2) })
-      {
-        Assert.True(site.Sales.UDS(Site.SalesDataSet(day, store,
-          Site.Line("1", day.AddHours(9), Guid.NewGuid(), "Water", null, null), Site.Line("2", day.AddHours(9), Guid.NewGuid(), "Bread", null, null))));
-      }
+      var first = new DateTime(2026, 5, 1);
+      var second = first.AddDays(1);
+      Assert.True(site.Sales.UDS(Site.SalesDataSet(first, store,
+        Site.Line("1", first.AddHours(9), Guid.NewGuid(), "Water", null, null), Site.Line("2", first.AddHours(9), Guid.NewGuid(), "Bread", null, null))));
+      Assert.True(site.Sales.UDS(Site.SalesDataSet(second, store, Site.Line("1", second.AddHours(9), Guid.NewGuid(), "Water", null, null))));
       Func<DataTable, DataRow[]> ofStore = table => table.Rows.Cast<DataRow>().Where(row => (string)row["Store"] == "Store " + code).ToArray();
 
       var recent = ofStore(DB.Batch_GetListRecentPlus());
       Assert.Equal(2, recent.Length);
       Assert.Equal("127.0.0.1", recent[0]["IP"]);
-      Assert.Equal(new DateTime(2026, 5, 2), DB.ToDateTime(ofStore(DB.Batch_GetListLastPerStore()).Single()["Date"]));
+      Assert.Equal(second, DB.ToDateTime(ofStore(DB.Batch_GetListLastPerStore()).Single()["Date"]));
       var totals = ofStore(DB.Batch_GetTotalsPerStore()).Single();
-      Assert.Equal(new DateTime(2026, 5, 1), DB.ToDateTime(totals["MinDate"]));
-      Assert.Equal(2, DB.ToInt32(totals["BatchesCount"]));
-      Assert.Equal(4, DB.ToInt32(totals["RecordsCount"]));
-      Assert.Equal(2, DB.ToInt32(totals["RecordsMax"]));
+      Assert.Equal(first, (DateTime)totals["MinDate"]);
+      Assert.Equal(second, (DateTime)totals["MaxDate"]);
+      Assert.Equal(2, (int)totals["BatchesCount"]);
+      Assert.Equal(3, (int)totals["RecordsCount"]);
+      Assert.Equal(1, (int)totals["RecordsAvg"]); // 2 and 1 records: T-SQL truncates 1.5
+      Assert.Equal(2, (int)totals["RecordsMax"]);
     }
 
     [Fact]

@@ -100,10 +100,10 @@ namespace PeldeTra.Tests
 
       var users = site.Sync.User_GetByTerminalIdAndTopupUsername(terminalId, topupUser);
       Assert.Equal(secondUser, users.Rows[0]["User_Id"]);
-      Assert.True(DB.ToBoolean(users.Rows[0]["Topup_User_Matched"]));
+      Assert.True((bool)users.Rows[0]["Topup_User_Matched"]);
       var other = site.Sync.User_GetByTerminalIdAndTopupUsername(terminalId, "nobody").Rows[0];
       Assert.Equal(store["User_Id"], other["User_Id"]);
-      Assert.False(DB.ToBoolean(other["Topup_User_Matched"]));
+      Assert.False((bool)other["Topup_User_Matched"]);
     }
 
     [Fact]
@@ -126,8 +126,8 @@ namespace PeldeTra.Tests
       var added = new[] { new[] { 1, 1 }, new[] { 0, 2 }, new[] { 1, 2 } }; // (active, all) for stores, terminals, users
       for (int i = 0; i < 3; i++)
       {
-        Assert.Equal(added[i][0], DB.ToInt32(after[i].Rows[0]["Count_Active"]) - DB.ToInt32(before[i].Rows[0]["Count_Active"]));
-        Assert.Equal(added[i][1], DB.ToInt32(after[i].Rows[0]["Count_All"]) - DB.ToInt32(before[i].Rows[0]["Count_All"]));
+        Assert.Equal(added[i][0], (int)after[i].Rows[0]["Count_Active"] - (int)before[i].Rows[0]["Count_Active"]);
+        Assert.Equal(added[i][1], (int)after[i].Rows[0]["Count_All"] - (int)before[i].Rows[0]["Count_All"]);
       }
     }
 
