@@ -1023,10 +1023,15 @@ FROM [User]
             {
                 /// In case of a failure rollback the transaction, close
                 /// the connection and re-throw the original Exception.
-                if (transaction != null)
-                    transaction.Rollback();
-                
-                connection.Close();
+                try
+                {
+                    if (transaction != null)
+                        transaction.Rollback();
+                }
+                finally
+                {
+                    connection.Close();
+                }
 
                 throw;
             }

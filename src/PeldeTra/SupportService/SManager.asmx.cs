@@ -278,8 +278,14 @@ namespace PeldeTra.SupportService
       }
       catch (Exception ex)
       {
-        if (tx != null) tx.Rollback();
-        conn.Close();
+        try
+        {
+          if (tx != null) tx.Rollback();
+        }
+        finally
+        {
+          conn.Close();
+        }
         throw ex;
       }
 
