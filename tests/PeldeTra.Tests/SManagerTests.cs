@@ -95,12 +95,18 @@ WHERE Batch_Id = @B ORDER BY Batch_Ordinal", Site.Parameters("@B", Ixvelia.DB.To
       var wrongUser = good();
       wrongUser.Tables["Credentials"].Rows[0]["User_Id"] = Guid.NewGuid();
       var otherDay = Site.SalesDataSet(day, store, Site.Line("1", day.AddDays(1), Guid.NewGuid(), "Tea", null, null));
+      var textQuantity = good();
+      textQuantity.Tables["DailySales"].Columns.Remove("Quantity");
+      textQuantity.Tables["DailySales"].Columns.Add("Quantity", typeof(string));
+      textQuantity.Tables["DailySales"].Rows[0]["Quantity"] = "two";
 
-      foreach (var dataSet in new[] { missingColumn, unexpectedColumn, twoCredentials, wrongUser, otherDay })
+      foreach (var dataSet in new[] { missingColumn, unexpectedColumn, twoCredentials, wrongUser, otherDay, textQuantity })
       {
         Assert.False(site.Sales.UDS(dataSet));
       }
       Assert.Equal(0, Site.Count("SyncSales.Batch WHERE Terminal_Id = @V", store["Terminal_Id"]));
+      // The insert that failed is rolled back, and its error is logged from where it was thrown.
+      Assert.Contains("at Ixvelia.DB.ToDecimal", Site.Log);
 
       Assert.True(site.Sales.UDS(good()));
       Assert.False(site.Sales.UDS(good()));

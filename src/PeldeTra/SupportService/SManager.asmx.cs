@@ -276,7 +276,7 @@ namespace PeldeTra.SupportService
         tx.Commit();
         conn.Close();
       }
-      catch (Exception ex)
+      catch
       {
         try
         {
@@ -286,7 +286,7 @@ namespace PeldeTra.SupportService
         {
           conn.Close();
         }
-        throw ex;
+        throw;
       }
 
       return true;
