@@ -224,15 +224,13 @@ namespace PeldeTra.SupportService
       // get (or create) each Guid
       foreach (Guid g in guidsNew.KeysArray)
       {
-        int lookupValueId = DB.Guid_EnsureValueExists(g);
-        guidsNew[g] = lookupValueId;
+        guidsNew[g] = DB.Guid_EnsureValueExists(g);
       }
 
       // get (or create) each Literal
       foreach (string value in litsNew.KeysArray)
       {
-        int lookupValueId = DB.Literal_EnsureValueExists(value);
-        litsNew[value] = lookupValueId;
+        litsNew[value] = DB.Literal_EnsureValueExists(value);
       }
 
 
