@@ -1146,7 +1146,7 @@ namespace Ixvelia
     /// <returns>The converted value.</returns>
     public static string ToString(object value)
     {
-      return IsNullOrDbNull(value) ? (string)null : Convert.ToString(value);
+      return IsNullOrDbNull(value) ? null : Convert.ToString(value);
     }
 
     /// <summary>
