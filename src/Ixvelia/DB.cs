@@ -1861,7 +1861,7 @@ VALUES
 
     #region SyncSales.Monitor
 
-    public static System.Data.DataTable Batch_GetListRecentPlus()
+    public static DataTable Batch_GetListRecentPlus()
     {
       // The list is empty because these queries take no parameters.
       Parameters parameters = new Parameters();
@@ -1884,7 +1884,7 @@ ORDER BY Batch.InsertedOn
       return DB.ExecuteDataTable(query, parameters, MethodBase.GetCurrentMethod().Name);
     }
 
-    public static System.Data.DataTable Batch_GetListLastPerStore()
+    public static DataTable Batch_GetListLastPerStore()
     {
       Parameters parameters = new Parameters();
 
@@ -1908,7 +1908,7 @@ ORDER BY Batch.InsertedOn
       return DB.ExecuteDataTable(query, parameters, MethodBase.GetCurrentMethod().Name);
     }
 
-    public static System.Data.DataTable Batch_GetTotalsPerStore()
+    public static DataTable Batch_GetTotalsPerStore()
     {
       Parameters parameters = new Parameters();
 
