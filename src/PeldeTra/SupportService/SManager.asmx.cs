@@ -11,7 +11,7 @@ namespace PeldeTra.SupportService
 {
   [WebService(Namespace = "http://www.ixveliaretail.gr/")]
   [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
-  public class SManager : System.Web.Services.WebService
+  public class SManager : WebService
   {
     private static readonly Logger Logger = new Logger("SManager");
 
